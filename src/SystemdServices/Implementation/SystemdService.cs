@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Agent.Plugins.NodeInfo.Parsers.SystemdParser;
+using static Agent.Plugins.NodeInfo.Parsers.SystemdParser;
 using Microsoft.Extensions.Logging;
 using Tmds.DBus;
 

@@ -3,7 +3,6 @@ using Agent.Plugins.NodeInfo.Enums;
 using Agent.Plugins.NodeInfo.Exeptions;
 using Agent.Plugins.NodeInfo.Models;
 using Agent.Plugins.NodeInfo.Models.Configs;
-using Agent.Plugins.NodeInfo.ProcessOutput;
 using Agent.Plugins.NodeInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
 using System;

@@ -349,7 +349,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
                     return;
                 }
 
-                info.UserName = processesWithUserUids.FirstOrDefault(x => x.UserUid == info.Uid)?.UserName;
+                info.UserName = processesWithUserUids.FirstOrDefault(x => x.UserUid == info.Uid).UserName;
 
                 if (!string.IsNullOrEmpty(filterConfig.CommandLineMatchRegex))
                 {
