@@ -1,5 +1,9 @@
 using System.Text.RegularExpressions;
+using Agent.Plugins.NodeInfo.Models;
+using Agent.Plugins.NodeInfo.Services;
 using FluentValidation;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Agent.Plugins.NodeInfo.Tests;
 
@@ -114,6 +118,18 @@ public class LocalJobTests
     }
 
     [Fact]
+    public async Task Process_UserFilterKeepsOnlyTheProcessesOfTheNamedUser()
+    {
+        var nobody = await Plugin.Run("nodeInfoLocal",
+            $$"""{"scrapeConfig": {"scrapeProcesses": {"configs": [{"name": "{{OwnProcessName}}", "user": "nobody"}] } } }""");
+        var root = await Plugin.Run("nodeInfoLocal",
+            $$"""{"scrapeConfig": {"scrapeProcesses": {"configs": [{"name": "{{OwnProcessName}}", "user": "root"}] } } }""");
+
+        Assert.Empty(nobody);
+        Assert.Contains(root.Lines("proc_uptime"), line => line.Contains($"pid=\"{Environment.ProcessId}\""));
+    }
+
+    [Fact]
     public async Task NoScrapeConfig_GivesTheDefaultCategories()
     {
         var lines = await Plugin.Run("nodeInfoLocal", "{}");
@@ -128,5 +144,22 @@ public class LocalJobTests
         var error = await Assert.ThrowsAsync<ValidationException>(() => Plugin.Run("nodeInfoLocal", """{"scrapeConfig": {}}"""));
 
         Assert.Contains("Specify at least one metrics category.", error.Message);
+    }
+
+    [Fact]
+    public async Task ScrapeTimeout_TokenReachesTheCollectors()
+    {
+        var services = new ServiceCollection().AddLogging();
+        new PluginTaskBootstrapLocalNodeInfo().RegisterServiceProvider(services, new ConfigurationBuilder().Build());
+        using var provider = services.BuildServiceProvider();
+        using var timeout = new CancellationTokenSource();
+
+        var options = await provider.GetRequiredService<IMetricsService>()
+            .ConfigureScrapeMetricsByTaskParameters(new TaskParameters(), timeout.Token);
+        timeout.Cancel();
+
+        Assert.Equal(timeout.Token, options.CancellationToken);
+        var memory = provider.GetServices<ISystemMetricCollector>().Single(collector => collector.Category == "memory");
+        Assert.Empty(await memory.GetMetrics(options));
     }
 }

@@ -26,7 +26,7 @@ internal static class TimeSpanExtension
         }
 
         // seconds - default value
-        var matchSeconds = Regex.Match(timeoutString, "^(?<seconds>\\d+)s$|(?<seconds>\\d+)$");
+        var matchSeconds = Regex.Match(timeoutString, "^(?<seconds>\\d+)s$|^(?<seconds>\\d+)$");
 
         // A bare number with no unit counts as seconds, so "15" gives 15 seconds.
         if (matchSeconds.Success)

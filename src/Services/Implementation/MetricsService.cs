@@ -34,7 +34,8 @@ internal class MetricsService : IMetricsService
         var options = new MetricCollectorOptions
         {
             DnsHostName = await _hostNameProvider.Get(cancellationToken, client),
-            ScrapeConfig = new ScrapeConfigWithCategories()
+            ScrapeConfig = new ScrapeConfigWithCategories(),
+            CancellationToken = cancellationToken
         };
 
         if (taskParameters.ScrapeConfig == null)

@@ -344,7 +344,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
                 }
 
                 if (!string.Equals(filterConfig.User, "all", StringComparison.OrdinalIgnoreCase) &&
-                    info.Uid != processesWithUserUids.First(x => filterConfig.Name == x.ProcessName).UserUid)
+                    info.Uid != processesWithUserUids.First(x => filterConfig.Name == x.ProcessName && filterConfig.User == x.UserName).UserUid)
                 {
                     return;
                 }
