@@ -57,7 +57,7 @@ public sealed class PluginTaskStrategyRemoteNodeInfo : IPluginTaskStrategy
         privateAuthMethod = SshConnectionHelper.GetAuthMethodByPrivateKey(taskParameters.SshConfig);
         if (privateAuthMethod is null)
             passwordAuthMethod = SshConnectionHelper.GetAuthMethodByUserPassword(taskParameters.SshConfig);
-        var connectionInfo = new ConnectionInfo(taskParameters.SshConfig?.Host, taskParameters.SshConfig?.Username, (AuthenticationMethod?)privateAuthMethod ?? passwordAuthMethod);
+        var connectionInfo = new ConnectionInfo(taskParameters.SshConfig?.Host, taskParameters.SshConfig?.Port ?? 22, taskParameters.SshConfig?.Username, (AuthenticationMethod?)privateAuthMethod ?? passwordAuthMethod);
         using var client = new SshClient(connectionInfo);
 
         var collectorOptions = await _metricsService.ConfigureScrapeMetricsByTaskParameters(taskParameters, cancellationTokenWithTimeout, client);
