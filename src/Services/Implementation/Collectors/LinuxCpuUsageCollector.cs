@@ -40,18 +40,8 @@ internal class LinuxCpuUsageCollector : SystemMetricCollectorBase
 
         Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(config));
 
-        IEnumerable<ProcStatParser.CpuTimeData> cpuTimes;
-        try
-        {
-            cpuTimes = ProcStatParser.Parse(await _procReadService.GetRawFileContent(GetCpuUsagePath, options.CancellationToken, client));
-        }
-        catch (Exception ex)
-        {
-            Logger.LogWarning(ex,
-                "{Category} metrics: There was exception while collect metrics. Details: {ErrorMessage}", Category,
-                ex.Message);
-            return metrics;
-        }
+        // A failed read throws: SystemMetricCollectorBase.GetMetrics logs it and returns no metrics.
+        var cpuTimes = ProcStatParser.Parse(await _procReadService.GetRawFileContent(GetCpuUsagePath, options.CancellationToken, client));
 
         Logger.LogDebug("Raw result for {Category} metrics: {Raw}", Category, JsonSerializer.Serialize(cpuTimes));
 

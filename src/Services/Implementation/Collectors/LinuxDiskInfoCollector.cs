@@ -42,18 +42,8 @@ internal class LinuxDiskInfoCollector : SystemMetricCollectorBase
 
         Logger.LogDebug("Config: {Config}", JsonSerializer.Serialize(config));
 
-        List<ProcDiskStatsParser.DiskInfo> disks;
-        try
-        {
-            disks = ProcDiskStatsParser.Parse(await _procReadService.GetRawFileContent(GetDiskStatsPath, options.CancellationToken, client)).ToList();
-        }
-        catch (Exception ex)
-        {
-            Logger.LogWarning(ex,
-                "{Category} metrics: There was exception while collect metrics. Details: {ErrorMessage}", Category,
-                ex.Message);
-            return metrics;
-        }
+        // A failed read throws: SystemMetricCollectorBase.GetMetrics logs it and returns no metrics.
+        var disks = ProcDiskStatsParser.Parse(await _procReadService.GetRawFileContent(GetDiskStatsPath, options.CancellationToken, client)).ToList();
 
         Logger.LogDebug("Raw result for {Category} metrics: {Raw}", Category, JsonSerializer.Serialize(disks));
 
