@@ -37,7 +37,7 @@ internal static class DrivesParser
                 Available = avaliable;
             }
 
-            if (double.TryParse(parts[4], out var percentged))
+            if (double.TryParse(parts[4].TrimEnd('%'), out var percentged))
             {
                 UsePercent = percentged;
             }

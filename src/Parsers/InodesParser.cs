@@ -37,7 +37,7 @@ internal static class InodesParser
                 InodesFreeCount = avaliable;
             }
 
-            if (double.TryParse(parts[4], out var percentged))
+            if (double.TryParse(parts[4].TrimEnd('%'), out var percentged))
             {
                 InodesUsePercent = percentged;
             }

@@ -26,7 +26,7 @@ internal static class ProcNetDevParser
 
         public NetworkStatisticData(string rawLine)
         {
-            var parts = rawLine.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var parts = rawLine.Split(new[] { ' ', ':' }, StringSplitOptions.RemoveEmptyEntries);
 
             Name = parts[0].Replace(":", string.Empty);
 

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Agent.Plugins.NodeInfo.Enums;
 using Agent.Plugins.NodeInfo.Exeptions;
 
@@ -162,7 +163,10 @@ internal static class ProcParser
                       (divide by sysconf(_SC_CLK_TCK)).
         */
 
-        string[] processTimes = rawData.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        // The command name, field (2), may hold spaces, so everything from its opening to its last
+        // closing parenthesis becomes "()" before the split.
+        string[] processTimes = Regex.Replace(rawData, @"\(.*\)", "()", RegexOptions.Singleline)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
         // Tokens are zero-based, so state, field (3), is index 2 and only its first letter is
         // mapped; utime, stime, num_threads and starttime, fields 14, 15, 20 and 22, are indexes
@@ -229,12 +233,12 @@ internal static class ProcParser
     }
 
     /// <summary>
-    /// Takes the second space-separated token and converts KiB to bytes, so "VmRSS: 808 kB" gives
+    /// Takes the second token, split on spaces and tabs, and converts KiB to bytes, so "VmRSS: 808 kB" gives
     /// 827392; a missing or non-numeric token returns 0, which looks the same as a real zero.
     /// </summary>
     private static long ParseMemoryLine(string line)
     {
-        string[] parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
         if (parts.Length >= 2 && long.TryParse(parts[1], out long memory))
         {

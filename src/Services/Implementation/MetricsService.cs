@@ -82,13 +82,13 @@ internal class MetricsService : IMetricsService
 
                 foreach (var labelItem in metricItem.Labels)
                 {
-                    labels.Append($"{labelItem.Key}=\"{labelItem.Value}\"");
+                    labels.Append($"{labelItem.Key}=\"{EscapeLabelValue(labelItem.Value)}\"");
                     labels.Append(", ");
                 }
 
                 foreach (var labelItem in taskParameters.Labels)
                 {
-                    labels.Append($"{labelItem.Key}=\"{labelItem.Value}\"");
+                    labels.Append($"{labelItem.Key}=\"{EscapeLabelValue(labelItem.Value)}\"");
                     labels.Append(", ");
                 }
 
@@ -109,5 +109,13 @@ internal class MetricsService : IMetricsService
         }
 
         return metricStrings;
+    }
+
+    /// <summary>
+    /// Escapes a label value as the text exposition format asks: backslash, double quote and line feed.
+    /// </summary>
+    private static string? EscapeLabelValue(string? value)
+    {
+        return value?.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n");
     }
 }

@@ -59,6 +59,12 @@ internal class ProcReadService : IProcReadService
         if (client != null)
         {
             var sshResult = await _commandProvider.ProcessSshCommand(client, $"ls -A {QuoteShellArgument(path)}", cancellationToken);
+
+            if (!string.IsNullOrEmpty(sshResult.Error))
+            {
+                throw new SshProcessException(sshResult.Error);
+            }
+
             return sshResult.Output.Split(ListSeparators, StringSplitOptions.RemoveEmptyEntries).Length;
         }
 

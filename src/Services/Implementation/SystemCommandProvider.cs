@@ -31,7 +31,7 @@ internal class SystemCommandProvider : ISystemCommandProvider
             return SshResult.GetErrorResult("Failed to establish SSH connection.");
         }
 
-        var executingCommand = client.RunCommand(command);
+        using var executingCommand = client.RunCommand(command);
 
         return new SshResult(executingCommand.Result, executingCommand.Error);
     }

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Renci.SshNet;
@@ -64,7 +65,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
 
             foreach (var label in config.Labels)
             {
-                results.Add(label.Key, label.Value);
+                results.TryAdd(label.Key, label.Value);
             }
 
             Logger.LogDebug("Raw result for {Category} metrics: {Raw}", Category,
@@ -100,7 +101,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
                         throw new SshProcessException(result.Error);
                     }
 
-                    return result.Output.Replace("\n", string.Empty).Replace("\r\n", string.Empty);
+                    return result.Output.Replace("\r\n", string.Empty).Replace("\n", string.Empty);
                 }
 
                 FileReadResult fileReadResult;
@@ -121,7 +122,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
                     throw new FileReadProcessException(fileReadResult.Error);
                 }
 
-                return fileReadResult.Output.Replace("\n", string.Empty).Replace("\r\n", string.Empty);
+                return fileReadResult.Output.Replace("\r\n", string.Empty).Replace("\n", string.Empty);
             }
             catch (Exception ex)
             {
@@ -151,7 +152,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
                     throw new FileReadProcessException(cpuInfo.Error);
                 }
 
-                if (cpuInfo.Output.Contains("lm"))
+                if (Regex.IsMatch(cpuInfo.Output, @"\blm\b"))
                 {
                     // Found the "lm" (Long Mode) flag, which indicates that it is a 64-bit architecture
                     return new FileReadResult("x86_64");

@@ -19,7 +19,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
         private const string ProcPath = "/proc";
         private const string ProcBaseInfoCommand =
             """
-            ps -e -o pid,user,uid,comm=,vsz,rss,state,thcount=nw_threads --no-headers | while read pid user uid comm vsz rss state thcount; do
+            ps -e -o pid,user,uid,comm,vsz,rss,state,thcount=nw_threads --no-headers | while read pid user uid comm vsz rss state thcount; do
                 swap=$(grep 'VmSwap:' /proc/$pid/status 2>/dev/null | awk '{print $2}');
                 echo "$pid $user $uid $comm $vsz $rss $state $thcount ${swap:-0}";
             done
