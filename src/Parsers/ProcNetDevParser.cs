@@ -28,7 +28,7 @@ internal static class ProcNetDevParser
         {
             var parts = rawLine.Split(new[] { ' ', ':' }, StringSplitOptions.RemoveEmptyEntries);
 
-            Name = parts[0].Replace(":", string.Empty);
+            Name = parts[0];
 
             ReceiveBytes = long.Parse(parts[1]);
             ReceivePackets = long.Parse(parts[2]);
