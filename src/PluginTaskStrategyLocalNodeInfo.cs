@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Agent.Plugins.NodeInfo.Helpers;
 using Agent.Plugins.NodeInfo.ServiceOptions;
 using Agent.Plugins.NodeInfo.Services;
@@ -37,8 +36,6 @@ public sealed class PluginTaskStrategyLocalNodeInfo : IPluginTaskStrategy
     /// <param name="cancellationToken">Токен отмены</param>
     public async Task<IDictionary<string, object>> Run(IDictionary<string, object> variables, IEnumerable<string> securedVariables, CancellationToken cancellationToken)
     {
-        var stopWatch = Stopwatch.StartNew();
-
         var taskParameters = variables.ToObject<Models.TaskParameters>();
         _taskParametersValidation.ValidateConvertaionToTaskParameters(taskParameters, variables);
         taskParameters.SyncUuid = Guid.NewGuid();

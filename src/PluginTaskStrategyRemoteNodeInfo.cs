@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Agent.Plugins.NodeInfo.Helpers;
 using Agent.Plugins.NodeInfo.Models;
 using Agent.Plugins.NodeInfo.ServiceOptions;
@@ -39,8 +38,6 @@ public sealed class PluginTaskStrategyRemoteNodeInfo : IPluginTaskStrategy
     /// <param name="cancellationToken">Токен отмены</param>
     public async Task<IDictionary<string, object>> Run(IDictionary<string, object> variables, IEnumerable<string> securedVariables, CancellationToken cancellationToken)
     {
-        var stopWatch = Stopwatch.StartNew();
-
         var taskParameters = variables.ToObject<TaskParameters>();
         _taskParametersValidation.ValidateConvertaionToTaskParameters(taskParameters, variables);
 
@@ -52,9 +49,8 @@ public sealed class PluginTaskStrategyRemoteNodeInfo : IPluginTaskStrategy
         _logger.LogDebug("Create connection.");
         _taskParametersValidation.ValidateSshConfig(taskParameters.SshConfig);
 
-        PrivateKeyAuthenticationMethod? privateAuthMethod = null;
         PasswordAuthenticationMethod? passwordAuthMethod = null;
-        privateAuthMethod = SshConnectionHelper.GetAuthMethodByPrivateKey(taskParameters.SshConfig);
+        var privateAuthMethod = SshConnectionHelper.GetAuthMethodByPrivateKey(taskParameters.SshConfig);
         if (privateAuthMethod is null)
             passwordAuthMethod = SshConnectionHelper.GetAuthMethodByUserPassword(taskParameters.SshConfig);
         var connectionInfo = new ConnectionInfo(taskParameters.SshConfig?.Host, taskParameters.SshConfig?.Port ?? 22, taskParameters.SshConfig?.Username, (AuthenticationMethod?)privateAuthMethod ?? passwordAuthMethod);

@@ -3,7 +3,6 @@ using Agent.Plugins.NodeInfo.Models.Configs;
 using Agent.Plugins.NodeInfo.ServiceOptions;
 using Microsoft.Extensions.Logging;
 using Renci.SshNet;
-using System.Diagnostics;
 
 namespace Agent.Plugins.NodeInfo.Services;
 
@@ -26,8 +25,6 @@ public abstract class SystemMetricCollectorBase : ISystemMetricCollector
     public async Task<IDictionary<string, IList<MetricItem>>> GetMetrics(
         MetricCollectorOptions options, SshClient? client = null)
     {
-        var stopwatch = Stopwatch.StartNew();
-
         try
         {
             var result = await GetMetricsCore(options, client);
