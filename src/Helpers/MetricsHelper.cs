@@ -90,16 +90,16 @@ internal static class MetricsHelper
     public static CancellationToken GetCancellationTokenWithScapeTimeout(string scrapeTimeoutRaw,
         CancellationToken token)
     {
-        var defaultTimeout = scrapeTimeoutRaw.ToTimeSpan();
+        var scrapeTimeout = scrapeTimeoutRaw.ToTimeSpan();
 
-        if (!defaultTimeout.HasValue)
+        if (!scrapeTimeout.HasValue)
         {
             return token;
         }
 
         // The timer starts now, so "10s" cancels ten seconds after this call; the linked token
         // cancels on whichever comes first, the caller's token or the timer.
-        var cancellationSource = new CancellationTokenSource(defaultTimeout.Value);
+        var cancellationSource = new CancellationTokenSource(scrapeTimeout.Value);
         var linkedTs = CancellationTokenSource.CreateLinkedTokenSource(token, cancellationSource.Token);
 
         return linkedTs.Token;

@@ -32,14 +32,14 @@ internal static class DrivesParser
                 Used = used;
             }
 
-            if (double.TryParse(parts[3], out var avaliable))
+            if (double.TryParse(parts[3], out var available))
             {
-                Available = avaliable;
+                Available = available;
             }
 
-            if (double.TryParse(parts[4].TrimEnd('%'), out var percentged))
+            if (double.TryParse(parts[4].TrimEnd('%'), out var percentage))
             {
-                UsePercent = percentged;
+                UsePercent = percentage;
             }
 
             MountedOn = parts[5];

@@ -32,14 +32,14 @@ internal static class OsParser
                 InodesUsedCount = used;
             }
 
-            if (int.TryParse(parts[3], out var avaliable))
+            if (int.TryParse(parts[3], out var available))
             {
-                InodesFreeCount = avaliable;
+                InodesFreeCount = available;
             }
 
-            if (double.TryParse(parts[4].TrimEnd('%'), out var percentged))
+            if (double.TryParse(parts[4].TrimEnd('%'), out var percentage))
             {
-                InodesUsePercent = percentged;
+                InodesUsePercent = percentage;
             }
 
             MountedOn = parts[5];

@@ -50,9 +50,9 @@ internal static class ProcNetDevParser
         }
     }
 
-    public static IEnumerable<NetworkStatisticData> Parse(string mounts)
+    public static IEnumerable<NetworkStatisticData> Parse(string netDev)
     {
-        return mounts
+        return netDev
             .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
             .Skip(2)
             .Select(line => new NetworkStatisticData(line))
