@@ -73,20 +73,20 @@ internal class LinuxFileSystemInfoCollector : SystemMetricCollectorBase
                 var inode = inodes.FirstOrDefault(x => x.MountedOn == drive.MountedOn);
 
                 var isNameMatch = !string.IsNullOrWhiteSpace(config.NameMatchRegex) &&
-                                  Regex.IsMatch(mount!.Device, config.NameMatchRegex);
+                                  Regex.IsMatch(mount.Device, config.NameMatchRegex);
                 var isNameMismatch = !string.IsNullOrWhiteSpace(config.NameMismatchRegex) &&
-                                     Regex.IsMatch(mount!.Device, config.NameMismatchRegex);
+                                     Regex.IsMatch(mount.Device, config.NameMismatchRegex);
                 var isTypeMatch = !string.IsNullOrWhiteSpace(config.TypeMatchRegex) &&
-                                  Regex.IsMatch(mount!.FsType, config.TypeMatchRegex);
+                                  Regex.IsMatch(mount.FsType, config.TypeMatchRegex);
                 var isTypeMismatch = !string.IsNullOrWhiteSpace(config.TypeMismatchRegex) &&
-                                     Regex.IsMatch(mount!.FsType, config.TypeMismatchRegex);
+                                     Regex.IsMatch(mount.FsType, config.TypeMismatchRegex);
 
                 if (!(isNameMatch && isTypeMatch) || isNameMismatch || isTypeMismatch)
                     continue;
                 
                 Dictionary<string, string> labels = new()
                 {
-                    { "fstype", mount!.FsType },
+                    { "fstype", mount.FsType },
                     { "device", mount.Device },
                     { "mountpoint", mount.MountPoint }
                 };
@@ -144,7 +144,7 @@ internal class LinuxFileSystemInfoCollector : SystemMetricCollectorBase
 
                 metrics["node_filesystem_readonly"].Add(roItem);
                 
-                if (inode!.InodesCount.HasValue)
+                if (inode.InodesCount.HasValue)
                 {
                     MetricItem item = new()
                     {

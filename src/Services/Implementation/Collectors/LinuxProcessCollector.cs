@@ -231,7 +231,7 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
 
             if (result < info.MinStartTime)
             {
-                info.MinStartTime = result!.Value;
+                info.MinStartTime = result.Value;
             }
         }
 
