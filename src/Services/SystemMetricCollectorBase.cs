@@ -47,6 +47,22 @@ public abstract class SystemMetricCollectorBase : ISystemMetricCollector
         return new Dictionary<string, IList<MetricItem>>();
     }
 
+    /// <summary>
+    /// Adds the category's configItemComponent and configItemComponentSlot, where set, to its labels.
+    /// </summary>
+    protected void AddConfigLabels(MetricConfigBase config)
+    {
+        if (!string.IsNullOrEmpty(config.ConfigItemComponent))
+        {
+            config.Labels.Add("configItemComponent", config.ConfigItemComponent);
+        }
+
+        if (!string.IsNullOrEmpty(config.ConfigItemComponentSlot))
+        {
+            config.Labels.Add("configItemComponentSlot", config.ConfigItemComponentSlot);
+        }
+    }
+
     private static void EnrichLabels(MetricCollectorOptions options, IDictionary<string, IList<MetricItem>> metrics)
     {
         Dictionary<string, string> labels = new()

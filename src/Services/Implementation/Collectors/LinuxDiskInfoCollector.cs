@@ -49,15 +49,7 @@ internal class LinuxDiskInfoCollector : SystemMetricCollectorBase
 
         Logger.LogDebug("Parsing result for {Category} metrics", Category);
 
-        if (!string.IsNullOrEmpty(config.ConfigItemComponent))
-        {
-            config.Labels.Add("configItemComponent", config.ConfigItemComponent);
-        }
-
-        if (!string.IsNullOrEmpty(config.ConfigItemComponentSlot))
-        {
-            config.Labels.Add("configItemComponentSlot", config.ConfigItemComponentSlot);
-        }
+        AddConfigLabels(config);
 
         foreach (var disk in disks)
         {

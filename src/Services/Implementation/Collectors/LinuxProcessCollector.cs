@@ -235,19 +235,6 @@ namespace Agent.Plugins.NodeInfo.Services.Implementation.Collectors
             }
         }
 
-        private void AddConfigLabels(ProcessesMetricConfig config)
-        {
-            if (!string.IsNullOrEmpty(config.ConfigItemComponent))
-            {
-                config.Labels.Add("configItemComponent", config.ConfigItemComponent);
-            }
-            
-            if (!string.IsNullOrEmpty(config.ConfigItemComponentSlot))
-            {
-                config.Labels.Add("configItemComponentSlot", config.ConfigItemComponentSlot);
-            }
-        }
-        
         private async Task<IEnumerable<ProcParser.ProcessInfo>> GetProcBaseInfos(
             string[] procNames,
             MetricCollectorOptions options,
